@@ -34,7 +34,7 @@ namespace StandIn
                 dungeonFlowTypes = new[] { Interior("WarehouseFlow", 8, 14, 1f), Interior("TunnelsFlow", 6, 10, 1.5f), Interior("VaultFlow", 10, 18, 2f) }
             };
 
-            Item cup = Scrap("Tin Cup", 30, 75), coil = Scrap("Copper Coil", 70, 150), lamp = Scrap("Old Lamp", 100, 220),
+            Item cup = Scrap("Tin Cup", 30, 75), floppy = Scrap("C:\\ Floppy", 70, 150), lamp = Scrap("Old Lamp", 100, 220),
                 vinyl = Scrap("12\" Vinyl", 120, 260), block = Scrap("Engine Block", 200, 400, true), gold = Scrap("Gold Bar", 375, 525, true);
             var flashlight = new Item { name = "Flashlight", itemName = "Flashlight", creditsWorth = 15 };
             EnemyType crawler = Enemy("Crawler", 1f, 4), sporeBug = Enemy("Spore Bug", 1f, 3), stalker = Enemy("Stalker", 2f, 1),
@@ -47,7 +47,7 @@ namespace StandIn
                     PlanetName = "5 Tarn", levelID = 0, sceneName = "Level1Tarn", riskLevel = "D", minScrap = 8, maxScrap = 12,
                     minTotalScrapValue = 300, maxTotalScrapValue = 600, maxEnemyPowerCount = 4, maxOutsideEnemyPowerCount = 3, maxDaytimeEnemyPowerCount = 6,
                     randomWeathers = Weathers(Rainy, Foggy), dungeonFlowTypes = Rarities(0, 300, 1, 40),
-                    spawnableScrap = Pool((cup, 60), (coil, 40), (lamp, 20)), Enemies = Foes((crawler, 60), (sporeBug, 40)),
+                    spawnableScrap = Pool((cup, 60), (floppy, 40), (lamp, 20)), Enemies = Foes((crawler, 60), (sporeBug, 40)),
                     OutsideEnemies = Foes((hound, 10)), DaytimeEnemies = Foes((moth, 50))
                 },
                 new SelectableLevel
@@ -56,7 +56,7 @@ namespace StandIn
                     DaySpeedMultiplier = 1.2f, factorySizeMultiplier = 1.3f, minTotalScrapValue = 400, maxTotalScrapValue = 800,
                     maxEnemyPowerCount = 7, maxOutsideEnemyPowerCount = 6, maxDaytimeEnemyPowerCount = 4,
                     randomWeathers = Weathers(DustClouds, Stormy, Eclipsed), dungeonFlowTypes = Rarities(1, 200, 2, 90),
-                    spawnableScrap = Pool((coil, 50), (vinyl, 30), (block, 15)), Enemies = Foes((stalker, 40), (crawler, 30), (sporeBug, 10)),
+                    spawnableScrap = Pool((floppy, 50), (vinyl, 30), (block, 15)), Enemies = Foes((stalker, 40), (crawler, 30), (sporeBug, 10)),
                     OutsideEnemies = Foes((hound, 50))
                 },
                 new SelectableLevel
@@ -76,7 +76,7 @@ namespace StandIn
                 {
                     PlanetName = "44 Liquidation", levelID = 4, sceneName = "Level4Liquidation", riskLevel = "A", minScrap = 12, maxScrap = 16,
                     maxEnemyPowerCount = 9, maxOutsideEnemyPowerCount = 5, randomWeathers = Weathers(Foggy), dungeonFlowTypes = Rarities(0, 100, 2, 100),
-                    spawnableScrap = Pool((gold, 5), (block, 50), (coil, 50)), Enemies = Foes((crawler, 50), (stalker, 50))
+                    spawnableScrap = Pool((gold, 5), (block, 50), (floppy, 50)), Enemies = Foes((crawler, 50), (stalker, 50))
                 }
             };
             foreach (var level in levels)
@@ -88,7 +88,7 @@ namespace StandIn
             new StartOfRound
             {
                 levels = levels, currentLevel = levels[0], currentLevelID = 0,
-                allItemsList = new AllItemsList { itemsList = new List<Item> { flashlight, cup, coil, lamp, vinyl, block, gold } }
+                allItemsList = new AllItemsList { itemsList = new List<Item> { flashlight, cup, floppy, lamp, vinyl, block, gold } }
             };
             RoundManager.Instance.currentLevel = levels[0];
             new TimeOfDay { profitQuota = 130 };
