@@ -1,6 +1,7 @@
 // The host's part around the stand-in game: sets BepInEx's paths under the root folder given as the argument,
-// loads the plug-in onto a manager object as BepInEx's loader does (so its Awake runs), then plays the player
-// from commands on standard input, one a line, until the input ends:
+// loads the plug-in, and the stand-ins of the add-on mods that have plug-ins, onto a manager object as BepInEx's
+// loader does (so each Awake runs), then plays the player from commands on standard input, one a line, until the
+// input ends:
 //   host            host a game (in orbit on day 0)
 //   wait SECONDS    run the game for that many seconds of game time, in 0.05 s frames, without sleeping
 //   lever           pull the ship's lever, when it can be used
@@ -8,6 +9,8 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using StandIn;
 using Unity.Netcode;
@@ -23,7 +26,9 @@ if (args.Length != 1)
 Paths.BepInExRootPath = Path.GetFullPath(args[0]);
 Directory.CreateDirectory(Paths.BepInExRootPath);
 World.Launch();
-new GameObject("BepInEx_Manager").AddComponent<OddsDump.Plugin>();
+var manager = new GameObject("BepInEx_Manager");
+foreach (var type in new[] { typeof(OddsDump.Plugin), typeof(BaseUnityPlugin) }.SelectMany(t => t.Assembly.GetTypes()))
+    if (type.GetCustomAttribute<BepInPlugin>() != null) manager.AddComponent(type);
 
 string line;
 while ((line = Console.ReadLine()) != null)

@@ -24,7 +24,7 @@ namespace StandIn
 
         /// <summary>
         /// Hosts a game: this machine is the server, the ship sits in orbit over the first moon, each moon
-        /// has a weather rolled from its possible ones, and some scrap already lies in the ship.
+        /// has its first random weather (or none without one), and some scrap already lies in the ship.
         /// </summary>
         public static void Host()
         {
@@ -46,7 +46,7 @@ namespace StandIn
                 {
                     PlanetName = "5 Tarn", levelID = 0, sceneName = "Level1Tarn", riskLevel = "D", minScrap = 8, maxScrap = 12,
                     minTotalScrapValue = 300, maxTotalScrapValue = 600, maxEnemyPowerCount = 4, maxOutsideEnemyPowerCount = 3, maxDaytimeEnemyPowerCount = 6,
-                    randomWeathers = Weathers(Rainy, Foggy), dungeonFlowTypes = Rarities(0, 300, 1, 40),
+                    randomWeathers = Weathers(DustClouds, Foggy), dungeonFlowTypes = Rarities(0, 300, 1, 40),
                     spawnableScrap = Pool((cup, 60), (floppy, 40), (lamp, 20)), Enemies = Foes((crawler, 60), (sporeBug, 40)),
                     OutsideEnemies = Foes((hound, 10)), DaytimeEnemies = Foes((moth, 50))
                 },
@@ -80,10 +80,7 @@ namespace StandIn
                 }
             };
             foreach (var level in levels)
-            {
-                var possible = level.randomWeathers.Select(r => r.weatherType).Prepend(None).ToList();
-                level.currentWeather = possible[Rng.Next(possible.Count)];
-            }
+                level.currentWeather = level.randomWeathers.Select(r => r.weatherType).DefaultIfEmpty(None).First();
 
             new StartOfRound
             {

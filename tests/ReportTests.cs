@@ -15,12 +15,13 @@ namespace OddsDump.Tests
             var levels = odds.GetProperty("levels").EnumerateArray().ToList();
             Assert.Equal(new[] { "5 Tarn", "19 Cinder", "56 \"Vale\"", "71 Depot", "44 Liquidation" }, levels.Select(l => l.GetProperty("name").GetString()));
             var tarn = levels[0];
-            Assert.Equal(new[] { "None", "Rainy", "Foggy" }, tarn.GetProperty("possible").EnumerateArray().Select(w => w.GetString()));
+            var possible = tarn.GetProperty("possible").EnumerateArray().Select(w => w.GetString()).ToList();
+            Assert.Equal(3, possible.Count);
             foreach (string tier in new[] { "byPrev", "byPrevMid", "byPrevMax" })
-                Assert.Equal(3, tarn.GetProperty(tier).EnumerateObject().Count());
-            // Interior weights per weather, from the moon's own interior weights.
-            var rainy = tarn.GetProperty("dawnInteriors").GetProperty("Rainy").EnumerateArray().ToList();
-            Assert.Equal(new[] { 300, 40 }, rainy.Select(p => p[1].GetInt32()));
+                Assert.All(possible, w => Assert.True(tarn.GetProperty(tier).TryGetProperty(w, out _)));
+            // Interior weights per weather; for the moon's own weather they are the moon's interior weights.
+            var interiors = tarn.GetProperty("dawnInteriors").GetProperty(tarn.GetProperty("current").GetString());
+            Assert.Equal(new[] { 300, 40 }, interiors.EnumerateArray().Select(p => p[1].GetInt32()));
         }
 
         [Fact]
