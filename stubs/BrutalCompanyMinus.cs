@@ -34,7 +34,7 @@ namespace BrutalCompanyMinus
             Manager.weatherDifficulty = 2f * steps;
             Manager.difficulty = Manager.daysDifficulty + Manager.quotaDifficulty + Manager.scrapInShipDifficulty
                 + Manager.moonGradeDifficulty + Manager.weatherDifficulty;
-            var weather = Net.Instance.currentWeatherMultipliers[steps];
+            var weather = Net.Instance.currentWeatherMultipliers.First(w => w.weatherType == level.currentWeather);
             Manager.scrapValueMultiplier = weather.scrapValueMultiplier * (1f + Manager.difficulty / 100f);
             Manager.scrapAmountMultiplier = weather.scrapAmountMultiplier * (1f + Manager.difficulty / 100f);
         }
