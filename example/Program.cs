@@ -52,9 +52,10 @@ while ((line = Console.ReadLine()) != null)
             break;
         case "f10":
             var kb = Keyboard.current;
-            foreach (var key in new[] { kb.ctrlKey, kb.shiftKey, kb.f10Key }) key.Set(true);
+            var keys = new[] { kb.ctrlKey, kb.shiftKey, kb.f10Key };
+            foreach (var key in keys) key.Set(true);
             Engine.Frame(FrameSeconds);
-            foreach (var key in new[] { kb.ctrlKey, kb.shiftKey, kb.f10Key }) key.Set(false);
+            foreach (var key in keys) key.Set(false);
             break;
         default:
             Console.WriteLine("unknown command: " + line + " (host, wait SECONDS, lever, f10)");

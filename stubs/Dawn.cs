@@ -20,25 +20,36 @@ namespace Dawn
     [BepInPlugin("standin.dawn", "Dawn", "0.0.0")]
     public class DawnPlugin : BaseUnityPlugin
     {
-        internal static readonly Dictionary<SelectableLevel, (LevelWeatherType weather, int[] interiors, int[] scrap, int[] enemies)> Registered =
-            new Dictionary<SelectableLevel, (LevelWeatherType, int[], int[], int[])>();
+        /// <summary>
+        /// A moon's weights as registered, and the weather it had then.
+        /// </summary>
+        internal sealed class Moon
+        {
+            public LevelWeatherType Weather;
+            public int[] Interiors, Scrap, Enemies;
+        }
+
+        internal static readonly Dictionary<SelectableLevel, Moon> Registered = new Dictionary<SelectableLevel, Moon>();
 
         private void Update()
         {
             if (StartOfRound.Instance == null) return;
             foreach (var level in StartOfRound.Instance.levels)
                 if (!Registered.ContainsKey(level))
-                    Registered[level] = (level.currentWeather, level.dungeonFlowTypes.Select(d => d.rarity).ToArray(),
-                        level.spawnableScrap.Select(s => s.rarity).ToArray(), level.Enemies.Select(e => e.rarity).ToArray());
+                    Registered[level] = new Moon
+                    {
+                        Weather = level.currentWeather, Interiors = level.dungeonFlowTypes.Select(d => d.rarity).ToArray(),
+                        Scrap = level.spawnableScrap.Select(s => s.rarity).ToArray(), Enemies = level.Enemies.Select(e => e.rarity).ToArray()
+                    };
         }
 
         /// <summary>
         /// Sets each entry's weight for the moon's current weather; an unregistered moon keeps its weights.
         /// </summary>
-        internal static void Reweigh(SelectableLevel level, Func<(LevelWeatherType weather, int[] interiors, int[] scrap, int[] enemies), int[]> part, Action<int, int> set)
+        internal static void Reweigh(SelectableLevel level, Func<Moon, int[]> part, Action<int, int> set)
         {
             if (!Registered.TryGetValue(level, out var moon)) return;
-            int steps = Math.Abs(level.currentWeather - moon.weather);
+            int steps = Math.Abs(level.currentWeather - moon.Weather);
             int[] weights = part(moon);
             for (int i = 0; i < weights.Length; i++) set(i, weights[i] * (i % 2 == 1 ? 1 + steps : 1));
         }
@@ -48,7 +59,7 @@ namespace Dawn
     {
         public static void UpdateDungeonWeightOnLevel(SelectableLevel level)
         {
-            DawnPlugin.Reweigh(level, m => m.interiors, (i, w) => level.dungeonFlowTypes[i].rarity = w);
+            DawnPlugin.Reweigh(level, m => m.Interiors, (i, w) => level.dungeonFlowTypes[i].rarity = w);
         }
     }
 
@@ -56,7 +67,7 @@ namespace Dawn
     {
         public static void UpdateItemWeightsOnLevel(SelectableLevel level)
         {
-            DawnPlugin.Reweigh(level, m => m.scrap, (i, w) => level.spawnableScrap[i].rarity = w);
+            DawnPlugin.Reweigh(level, m => m.Scrap, (i, w) => level.spawnableScrap[i].rarity = w);
         }
     }
 
@@ -64,7 +75,7 @@ namespace Dawn
     {
         public static void UpdateEnemyWeightsOnLevel(SelectableLevel level)
         {
-            DawnPlugin.Reweigh(level, m => m.enemies, (i, w) => level.Enemies[i].rarity = w);
+            DawnPlugin.Reweigh(level, m => m.Enemies, (i, w) => level.Enemies[i].rarity = w);
         }
     }
 
