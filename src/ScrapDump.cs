@@ -249,7 +249,11 @@ internal static class ScrapDump
                     var fv = AccessTools.Field(_bcmWeather, "scrapValueMultiplier");
                     var fa = AccessTools.Field(_bcmWeather, "scrapAmountMultiplier");
                     foreach (var x in list)
-                        w.Obj().KS("weather", ft.GetValue(x).ToString()).KF("value", (float)fv.GetValue(x)).KF("amount", (float)fa.GetValue(x)).EndObj();
+                    {
+                        // Read before the object is opened, so a failed read cannot leave it open.
+                        var wt = ft.GetValue(x).ToString(); var v = (float)fv.GetValue(x); var a = (float)fa.GetValue(x);
+                        w.Obj().KS("weather", wt).KF("value", v).KF("amount", a).EndObj();
+                    }
                 }
             }
             catch (Exception e) { Warn("BCM weather multipliers", e); }
