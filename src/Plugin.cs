@@ -1,10 +1,7 @@
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 namespace OddsDump
 {

@@ -8,9 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using BepInEx;
-using DunGen;
 using HarmonyLib;
-using UnityEngine;
 
 namespace OddsDump;
 
