@@ -233,8 +233,7 @@ internal static class ScrapDump
             foreach (var name in new[] { "difficulty", "daysDifficulty", "scrapInShipDifficulty",
                 "moonGradeDifficulty", "weatherDifficulty", "quotaDifficulty", "scrapValueMultiplier", "scrapAmountMultiplier" })
             {
-                var n = name;
-                w.KF(n, TryGet(() => (float?)(float)AccessTools.Field(_bcmMgr, n).GetValue(null), "BCM Manager." + n));
+                w.KF(name, TryGet(() => (float?)(float)AccessTools.Field(_bcmMgr, name).GetValue(null), "BCM Manager." + name));
             }
             w.KArr("weatherMultipliers");
             try
@@ -357,7 +356,7 @@ internal static class ScrapDump
                 if (flow != null) FlowToEdf.TryGetValue(flow, out edf);
                 w.KS("flow", flow != null ? flow.name : null);
                 w.KS("name", edf != null ? TryGet(() => (string)Prop(edf, "DungeonName")!, "LLL DungeonName") : flow?.name);
-                w.KF("mapTileSize", t == null ? null : (float?)t.MapTileSize);
+                w.KF("mapTileSize", t == null ? null : t.MapTileSize);
                 // A null flow throws inside TryGet, so the length is written as null with a single
                 // warning.
                 w.KI("lengthMin", TryGet(() => (int?)flow!.Length.Min, "flow.Length"));
@@ -439,8 +438,8 @@ internal static class ScrapDump
                 if (e == null) continue;
                 var et = e.enemyType;
                 w.Obj().KS("name", et != null ? et.enemyName : null).KI("rarity", e.rarity)
-                    .KF("power", et != null ? (float?)et.PowerLevel : null)
-                    .KI("maxCount", et != null ? (int?)et.MaxCount : null).EndObj();
+                    .KF("power", et != null ? et.PowerLevel : null)
+                    .KI("maxCount", et != null ? et.MaxCount : null).EndObj();
             }
         w.EndArr();
     }
@@ -465,7 +464,7 @@ internal static class ScrapDump
                     .KS("scene", lvl.sceneName).KS("riskLevel", lvl.riskLevel)
                     .KB("spawnEnemiesAndScrap", lvl.spawnEnemiesAndScrap)
                     .KB("planetHasTime", lvl.planetHasTime)
-                    .KF("daySpeedMultiplier", (float?)lvl.DaySpeedMultiplier);
+                    .KF("daySpeedMultiplier", lvl.DaySpeedMultiplier);
                 object? ext = null;
                 try { ext = _getExt?.Invoke(null, new object[] { lvl }); } catch (Exception e) { Warn("GetExtendedLevel", e); }
                 w.KB("hasExtendedLevel", ext != null);
