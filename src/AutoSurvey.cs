@@ -47,7 +47,7 @@ namespace OddsDump
                 {
                     if (Running) Stop("stopped by you"); else Start();
                 }
-                if (Running) Step1();
+                if (Running) RunStep();
             }
             catch (Exception e)
             {
@@ -133,7 +133,7 @@ namespace OddsDump
         private static void Go(Step s) { _step = s; _stepAt = Time.time; _stableSince = -1f; }
         private static float InStep { get { return Time.time - _stepAt; } }
 
-        private static void Step1()
+        private static void RunStep()
         {
             var sor = StartOfRound.Instance;
             var tod = TimeOfDay.Instance;
