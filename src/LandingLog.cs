@@ -89,27 +89,26 @@ namespace OddsDump
             string weather = level.currentWeather.ToString();
             try
             {
-                var wm = AccessTools.Method(AccessTools.TypeByName("WeatherRegistry.WeatherManager"), "GetCurrentWeather", new Type[] { typeof(SelectableLevel) });
-                var ds = wm == null ? null : wm.Invoke(null, new object[] { level });
-                if (ds != null) weather = (string)AccessTools.Property(ds.GetType(), "Name").GetValue(ds, null);
+                var getCurrentWeather = AccessTools.Method(AccessTools.TypeByName("WeatherRegistry.WeatherManager"), "GetCurrentWeather", new Type[] { typeof(SelectableLevel) });
+                var registryWeather = getCurrentWeather == null ? null : getCurrentWeather.Invoke(null, new object[] { level });
+                if (registryWeather != null) weather = (string)AccessTools.Property(registryWeather.GetType(), "Name").GetValue(registryWeather, null);
             }
             catch { }
 
             // Per item name: count, summed value, and isInFactory of the last instance found.
-            var tally = new Dictionary<string, ValueTuple<int, int, bool>>();
-            int scount = 0, stotal = 0, sinside = 0, stInside = 0;
+            var tally = new Dictionary<string, (int count, int total, bool inFactory)>();
+            int scrapCount = 0, scrapTotal = 0, insideCount = 0, insideTotal = 0;
             foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
             {
                 // Only scrap lying on the moon this run counts: nothing in the ship or elevator,
                 // carried over, or deactivated.
                 if (g == null || g.itemProperties == null || !g.itemProperties.isScrap || g.isInShipRoom
                     || g.isInElevator || g.scrapPersistedThroughRounds || g.deactivated) continue;
-                scount++; stotal += g.scrapValue;
-                if (g.isInFactory) { sinside++; stInside += g.scrapValue; }
+                scrapCount++; scrapTotal += g.scrapValue;
+                if (g.isInFactory) { insideCount++; insideTotal += g.scrapValue; }
                 string n = g.itemProperties.itemName ?? "?";
-                ValueTuple<int, int, bool> tp;
-                tally.TryGetValue(n, out tp);
-                tally[n] = new ValueTuple<int, int, bool>(tp.Item1 + 1, tp.Item2 + g.scrapValue, g.isInFactory);
+                tally.TryGetValue(n, out var tp);
+                tally[n] = (tp.count + 1, tp.total + g.scrapValue, g.isInFactory);
             }
 
             var sb = new StringBuilder();
@@ -124,16 +123,16 @@ namespace OddsDump
             sb.Append(",\"bcmAmountMult\":").Append(F(BcmField("scrapAmountMultiplier")));
             sb.Append(",\"bcmDifficulty\":").Append(F(BcmField("difficulty")));
             sb.Append(",\"minScrap\":").Append(level.minScrap).Append(",\"maxScrap\":").Append(level.maxScrap);
-            sb.Append(",\"count\":").Append(scount).Append(",\"total\":").Append(stotal);
-            sb.Append(",\"insideCount\":").Append(sinside).Append(",\"insideTotal\":").Append(stInside);
+            sb.Append(",\"count\":").Append(scrapCount).Append(",\"total\":").Append(scrapTotal);
+            sb.Append(",\"insideCount\":").Append(insideCount).Append(",\"insideTotal\":").Append(insideTotal);
             sb.Append(",\"items\":[");
             bool first = true;
             // Items are ordered by total value, highest first.
-            foreach (var kv in tally.OrderByDescending(k => k.Value.Item2))
+            foreach (var kv in tally.OrderByDescending(k => k.Value.total))
             {
                 if (!first) sb.Append(',');
                 first = false;
-                sb.Append('[').Append(J(kv.Key)).Append(',').Append(kv.Value.Item1).Append(',').Append(kv.Value.Item2).Append(',').Append(kv.Value.Item3 ? "true" : "false").Append(']');
+                sb.Append('[').Append(J(kv.Key)).Append(',').Append(kv.Value.count).Append(',').Append(kv.Value.total).Append(',').Append(kv.Value.inFactory ? "true" : "false").Append(']');
             }
             sb.Append("],\"pool\":[");
             first = true;
@@ -153,7 +152,7 @@ namespace OddsDump
             File.AppendAllText(Path.Combine(Paths.BepInExRootPath, "ScrapDays.jsonl"), sb + "\n");
             Serial++;
             Plugin.Log.LogInfo("LandingLog: " + level.PlanetName + " / " + dungeonFlow + " / " + weather + ": "
-                + scount + " scrap worth " + stotal + " on the moon (inside " + sinside + " worth " + stInside + ") -> ScrapDays.jsonl");
+                + scrapCount + " scrap worth " + scrapTotal + " on the moon (inside " + insideCount + " worth " + insideTotal + ") -> ScrapDays.jsonl");
         }
     }
 }
