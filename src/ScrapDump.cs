@@ -534,9 +534,9 @@ internal static class ScrapDump
                 w.EndArr();
 
                 w.KArr("randomWeathers");
-                // Type -1 is always listed first. Weather types from randomWeathers are then added
+                // None (-1) is always listed first. Weather types from randomWeathers are then added
                 // once each, in their order of first appearance.
-                var seen = new List<int> { -1 };
+                var seen = new List<int> { (int)LevelWeatherType.None };
                 if (lvl.randomWeathers != null)
                     foreach (var rw in lvl.randomWeathers)
                     {
